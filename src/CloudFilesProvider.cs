@@ -44,8 +44,9 @@ internal sealed partial class CloudFilesProvider : IDisposable
         if (!Directory.Exists(rootPath)) throw new DirectoryNotFoundException("A raiz do TelveFen não existe.");
         if (!Directory.Exists(sourcePath)) throw new DirectoryNotFoundException("A pasta de origem não existe.");
         // Seeding a source that sits inside the root would enumerate the placeholders it creates,
-        // so this case is refused.
-        if (Path.GetFullPath(sourcePath).StartsWith(Path.GetFullPath(rootPath), StringComparison.OrdinalIgnoreCase))
+        // so this case is refused; as in SeedFromBroker, a sibling like "root2" is not inside.
+        var rootFull = Path.GetFullPath(rootPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        if (Path.GetFullPath(sourcePath).Equals(Path.GetFullPath(rootPath), StringComparison.OrdinalIgnoreCase) || Path.GetFullPath(sourcePath).StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("A origem não pode ficar dentro da raiz sincronizada.");
         var count = 0;
         // Breadth-first walk: each folder's placeholder is created before its children are queued,
