@@ -17,6 +17,7 @@ internal sealed partial class CloudFilesProvider : IDisposable
     /// code can still call it through the registration table.
     /// </summary>
     private static readonly unsafe CF_CALLBACK FetchDataCallback = FetchData;
+    private static readonly unsafe CF_CALLBACK CancelFetchDataCallback = CancelFetchData;
     /// <summary>
     /// Running fetches are keyed by request key; an entry is removed in the finally block whether
     /// the fetch succeeds, fails or throws.
@@ -153,6 +154,7 @@ internal sealed partial class CloudFilesProvider : IDisposable
         var callbacks = new CF_CALLBACK_REGISTRATION[]
         {
             new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_FETCH_DATA, Callback = FetchDataCallback },
+            new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_CANCEL_FETCH_DATA, Callback = CancelFetchDataCallback },
             new() { Type = CF_CALLBACK_TYPE.CF_CALLBACK_TYPE_NONE, Callback = null }
         };
         var provider = new CloudFilesProvider();
@@ -224,6 +226,13 @@ internal sealed partial class CloudFilesProvider : IDisposable
             CompleteWithError(info, parameters->FetchData.RequiredFileOffset, parameters->FetchData.RequiredLength);
         }
         finally { Fetches.TryRemove(info->RequestKey, out _); cancellation.Dispose(); }
+    }
+
+    private static unsafe void CancelFetchData(CF_CALLBACK_INFO* info, CF_CALLBACK_PARAMETERS* parameters)
+    {
+        // The fetch loop sees the token between chunks; the fetch may end and dispose it meanwhile.
+        if (Fetches.TryGetValue(info->RequestKey, out var cancellation))
+            try { cancellation.Cancel(); } catch (ObjectDisposedException) { }
     }
 
     private static unsafe void CompleteWithError(CF_CALLBACK_INFO* info, long offset, long length)
