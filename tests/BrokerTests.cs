@@ -67,7 +67,7 @@ public class BrokerTests : WineTest
         }
     }
 
-    public new void Dispose()
+    public override void Dispose()
     {
         broker.Kill();
         broker.Dispose();

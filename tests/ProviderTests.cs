@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -69,6 +70,39 @@ public class ProviderTests : WineTest
             Assert.Equal(new byte[7], File.ReadAllBytes(Path.Combine(root, "gone.txt")));
         }
         finally { Assert.Equal(0, Interrupt(serve)); }
+    }
+
+    [Fact]
+    public void CtrlCDuringAFetchCancelsIt()
+    {
+        string root = Path.Combine(Temp, "root"), source = Path.Combine(Temp, "source");
+        Directory.CreateDirectory(source);
+        // A sparse 1 GiB file: random first bytes, a 1 as its last byte, zeros between.
+        var head = RandomNumberGenerator.GetBytes(4096);
+        using (var file = File.Create(Path.Combine(source, "huge.bin")))
+        {
+            file.Write(head);
+            file.SetLength(1L << 30);
+            file.Position = file.Length - 1;
+            file.WriteByte(1);
+        }
+        AssertOk(Run("register", "--root", Win(root)), "registered");
+        using var serve = StartProgram("serve", "--root", Win(root), "--source", Win(source), "--seed");
+        var placeholder = Path.Combine(root, "huge.bin");
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        var start = new byte[4096];
+        while (!start.SequenceEqual(head))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "A hidratação não começou.");
+            Thread.Sleep(20);
+            if (File.Exists(placeholder))
+                using (var stream = File.OpenRead(placeholder)) stream.ReadAtLeast(start, start.Length, false);
+        }
+        Assert.Equal(0, Interrupt(serve));
+        // Without the cancel, disconnecting would wait for the whole file.
+        using var left = File.OpenRead(placeholder);
+        left.Position = left.Length - 1;
+        Assert.Equal(0, left.ReadByte());
     }
 
     [Theory]

@@ -102,5 +102,5 @@ public abstract class WineTest : IDisposable
         return folder.FullName;
     }
 
-    public void Dispose() => Directory.Delete(Temp, true);
+    public virtual void Dispose() => Directory.Delete(Temp, true);
 }
