@@ -89,15 +89,13 @@ public class ProviderTests : WineTest
         AssertOk(Run("register", "--root", Win(root)), "registered");
         using var serve = StartProgram("serve", "--root", Win(root), "--source", Win(source), "--seed");
         var placeholder = Path.Combine(root, "huge.bin");
-        var deadline = DateTime.UtcNow.AddSeconds(60);
         var start = new byte[4096];
-        while (!start.SequenceEqual(head))
+        WaitUntil(() =>
         {
-            Assert.True(DateTime.UtcNow < deadline, "A hidratação não começou.");
-            Thread.Sleep(20);
             if (File.Exists(placeholder))
                 using (var stream = File.OpenRead(placeholder)) stream.ReadAtLeast(start, start.Length, false);
-        }
+            return start.SequenceEqual(head);
+        }, "A hidratação não começou.");
         Assert.Equal(0, Interrupt(serve));
         // Without the cancel, disconnecting would wait for the whole file.
         using var left = File.OpenRead(placeholder);

@@ -48,13 +48,17 @@ public abstract class WineTest : IDisposable
     }
 
     /// <summary>Waits until every file of the source holds the same bytes under the root.</summary>
-    protected static void WaitForBytes(string source, string root, IEnumerable<string> files)
+    protected static void WaitForBytes(string source, string root, IEnumerable<string> files) =>
+        WaitUntil(() => files.All(file => File.ReadAllBytes(Path.Combine(source, file)).AsSpan().SequenceEqual(File.ReadAllBytes(Path.Combine(root, file)))), "Os placeholders não foram hidratados.");
+
+    /// <summary>Polls a condition for up to a minute, failing with the message when it never holds.</summary>
+    protected static void WaitUntil(Func<bool> done, string message)
     {
         var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (!files.All(file => File.ReadAllBytes(Path.Combine(source, file)).AsSpan().SequenceEqual(File.ReadAllBytes(Path.Combine(root, file)))))
+        while (!done())
         {
-            Assert.True(DateTime.UtcNow < deadline, "Os placeholders não foram hidratados.");
-            Thread.Sleep(250);
+            Assert.True(DateTime.UtcNow < deadline, message);
+            Thread.Sleep(50);
         }
     }
 
