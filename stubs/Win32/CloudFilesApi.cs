@@ -150,7 +150,9 @@ internal static unsafe class PInvoke
             if (save)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(StorePath)!);
-                File.WriteAllText(StorePath, JsonSerializer.Serialize(state));
+                // Written aside and moved in, so a process killed meanwhile leaves the old store whole.
+                File.WriteAllText(StorePath + ".new", JsonSerializer.Serialize(state));
+                File.Move(StorePath + ".new", StorePath, true);
             }
             return result;
         }
