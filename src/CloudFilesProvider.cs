@@ -59,6 +59,8 @@ internal sealed partial class CloudFilesProvider : IDisposable
             var (source, placeholder) = queue.Dequeue();
             foreach (var directory in Directory.EnumerateDirectories(source))
             {
+                // A root inside the source is skipped, or the walk would enumerate its own placeholders.
+                if ((directory + Path.DirectorySeparatorChar).Equals(rootFull, StringComparison.OrdinalIgnoreCase)) continue;
                 var name = Path.GetFileName(directory);
                 // The identity stores the path relative to the source with forward slashes, e.g.
                 // "local:docs/a.txt"; FetchData resolves it against the source root given at

@@ -46,6 +46,13 @@ public class ProviderTests : WineTest
         Assert.Equal(5, seeded.Json.GetProperty("entries").GetInt32());
         AssertMirrors(source, root, files);
         AssertOk(Run("seed", "--root", Win(root), "--source", Win(source)), "seeded");
+        // A root inside the source is left out of the tree it mirrors.
+        var inner = Path.Combine(source, "inner");
+        AssertOk(Run("register", "--root", Win(inner)), "registered");
+        var around = Run("seed", "--root", Win(inner), "--source", Win(source));
+        AssertOk(around, "seeded");
+        Assert.Equal(5, around.Json.GetProperty("entries").GetInt32());
+        Assert.False(Directory.Exists(Path.Combine(inner, "inner")));
         var inside = Run("seed", "--root", Win(root), "--source", Win(Path.Combine(root, "nested")));
         Assert.Equal(1, inside.Code);
         Assert.Equal("A origem não pode ficar dentro da raiz sincronizada.", inside.Json.GetProperty("error").GetString());

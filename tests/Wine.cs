@@ -34,8 +34,11 @@ public abstract class WineTest : IDisposable
     {
         using var process = StartProgram(args);
         var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
+        var reading = process.StandardOutput.ReadToEndAsync();
+        var exited = process.WaitForExit(120_000);
+        if (!exited) process.Kill(true);
+        Assert.True(exited, "O programa não terminou em dois minutos.");
+        var output = reading.Result;
         var line = (output + "\n" + error.Result).Split('\n').LastOrDefault(text => text.StartsWith('{'));
         Assert.True(line is not null, $"Sem linha JSON ({process.ExitCode}): {output}{error.Result}");
         return (process.ExitCode, JsonDocument.Parse(line).RootElement.Clone());
