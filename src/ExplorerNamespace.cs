@@ -61,7 +61,8 @@ internal static class ExplorerNamespace
     internal static bool IsRegistered(string rootPath)
     {
         using var key = Registry.CurrentUser.OpenSubKey(ClassesPath);
-        var target = key?.OpenSubKey("Instance\\InitPropertyBag")?.GetValue("TargetFolderPath") as string;
+        using var bag = key?.OpenSubKey("Instance\\InitPropertyBag");
+        var target = bag?.GetValue("TargetFolderPath") as string;
         // Only the path stored for this root counts; paths are compared case-insensitively after
         // full normalization.
         return target is not null && Path.GetFullPath(target).Equals(Path.GetFullPath(rootPath), StringComparison.OrdinalIgnoreCase);
