@@ -47,7 +47,7 @@ internal sealed partial class CloudFilesProvider : IDisposable
         // Seeding a source that sits inside the root would enumerate the placeholders it creates,
         // so this case is refused; as in SeedFromBroker, a sibling like "root2" is not inside.
         var rootFull = Path.GetFullPath(rootPath).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        if (Path.GetFullPath(sourcePath).Equals(Path.GetFullPath(rootPath), StringComparison.OrdinalIgnoreCase) || Path.GetFullPath(sourcePath).StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
+        if ((Path.GetFullPath(sourcePath) + Path.DirectorySeparatorChar).StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
             throw new InvalidOperationException("A origem não pode ficar dentro da raiz sincronizada.");
         var count = 0;
         // Breadth-first walk: each folder's placeholder is created before its children are queued,
