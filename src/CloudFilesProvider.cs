@@ -122,8 +122,7 @@ internal sealed partial class CloudFilesProvider : IDisposable
                 FileIdentityLength = (uint)bytes.Length,
                 Flags = CF_PLACEHOLDER_CREATE_FLAGS.CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC | (directory ? CF_PLACEHOLDER_CREATE_FLAGS.CF_PLACEHOLDER_CREATE_FLAG_DISABLE_ON_DEMAND_POPULATION : CF_PLACEHOLDER_CREATE_FLAGS.CF_PLACEHOLDER_CREATE_FLAG_NONE)
             };
-            var created = new CF_PLACEHOLDER_CREATE_INFO[] { info };
-            var result = PInvoke.CfCreatePlaceholders(basePath, created, CF_CREATE_FLAGS.CF_CREATE_FLAG_STOP_ON_ERROR, out _);
+            var result = PInvoke.CfCreatePlaceholders(basePath, new[] { info }, CF_CREATE_FLAGS.CF_CREATE_FLAG_STOP_ON_ERROR, out _);
             // This HRESULT is treated as success so reseeding over existing entries does not abort
             // the run; any other failure throws.
             if (result.Failed && result.Value != unchecked((int)0x800700b7))
@@ -159,8 +158,7 @@ internal sealed partial class CloudFilesProvider : IDisposable
         var provider = new CloudFilesProvider();
         // Self implicit hydration is blocked so this process reading files under the root does not
         // trigger its own fetch callback.
-        var result = PInvoke.CfConnectSyncRoot(rootPath, callbacks, null, CF_CONNECT_FLAGS.CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH | CF_CONNECT_FLAGS.CF_CONNECT_FLAG_BLOCK_SELF_IMPLICIT_HYDRATION, out provider.connectionKey);
-        result.ThrowOnFailure();
+        PInvoke.CfConnectSyncRoot(rootPath, callbacks, null, CF_CONNECT_FLAGS.CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH | CF_CONNECT_FLAGS.CF_CONNECT_FLAG_BLOCK_SELF_IMPLICIT_HYDRATION, out provider.connectionKey).ThrowOnFailure();
         provider.connected = true;
         return provider;
     }
@@ -208,12 +206,11 @@ internal sealed partial class CloudFilesProvider : IDisposable
                     chunk = brokerSource.Read(identity["remote:".Length..], offset + transferred, chunkLength);
                 }
                 else throw new InvalidOperationException("Origem do placeholder inválida.");
-                var count = chunk.Length;
                 // An empty chunk means the source is shorter than the placeholder; the loop stops
                 // and the rest of the range is failed below.
-                if (count == 0) break;
-                fixed (byte* payload = chunk) ExecuteTransfer(info, payload, offset + transferred, count, true);
-                transferred += count;
+                if (chunk.Length == 0) break;
+                fixed (byte* payload = chunk) ExecuteTransfer(info, payload, offset + transferred, chunk.Length, true);
+                transferred += chunk.Length;
             }
             // A short read or a cancelled fetch reports only the part that was not transferred as
             // failed.
